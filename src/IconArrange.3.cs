@@ -253,7 +253,7 @@ namespace TorvaRix.IconArrange {
           return 0;
         }
         // cockpit 중복 방지 표준은 세션 전역 named mutex입니다. Windows/.NET에 system-wide 고유 암묵 Singleton은 없습니다.
-        if (Process.GetCurrentProcess().SessionId == 0) throw new InvalidOperationException("로그인 사용자 세션에서 실행해야 합니다.");
+        if (Process.GetCurrentProcess().SessionId == 0 && Environment.OSVersion.Platform == PlatformID.Win32NT) throw new InvalidOperationException("로그인 사용자 세션에서 실행해야 합니다.");
         // Each role has its own mutex. An apply run and a settings window can coexist, but two of
         // the same role cannot. Exit code 3 means the role is already held.
         using (WorkLease work = TryLock(settings ? "Settings" : "Apply")) {
@@ -326,6 +326,19 @@ namespace TorvaRix.IconArrange {
             ShowWindow(process.MainWindowHandle, /*SW_RESTORE*/9); SetForegroundWindow(process.MainWindowHandle); break;
           }
         } catch { }
+    }
+  }
+  internal static class UserDisplay {
+    internal static string Elapsed(TimeSpan value) {
+      int minutes = (int)value.TotalMinutes;
+      return minutes > 0 ? minutes + "분 " + value.Seconds + "초" : value.Seconds + "초";
+    }
+    internal static string Summary(string text) {
+      return (text ?? "").Split('\r', '\n').Select(x => x.Trim()).FirstOrDefault(x => x.Length > 0) ?? "";
+    }
+    // One JSON object per line; details keeps the whole multi-line text for the log's 자세히보기.
+    internal static string Record(DateTimeOffset time, string state, string message, string text) {
+      return new JavaScriptSerializer().Serialize(new Dictionary<string, string> { { "time", time.UtcDateTime.ToString("o") }, { "state", state }, { "message", message }, { "details", text } });
     }
   }
 }

@@ -117,6 +117,7 @@ namespace TorvaRix.IconArrange
             blocked = false; try { await session.SaveAsync("unused", new List<Dictionary<string, object>> { cycle }); }
             catch (InvalidOperationException) { blocked = true; }
             catch (ArgumentException) { blocked = true; }
+            catch (System.Reflection.TargetInvocationException error) when (error.InnerException is InvalidOperationException) { blocked = true; }
             Check(blocked && serializationCalls == 0 && session.PendingRequestId == null, "serialization failure before send never creates unresolved request");
             }
             finally { session.Dispose(); }

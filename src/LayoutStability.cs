@@ -5,6 +5,15 @@ using System.Linq;
 
 namespace TorvaRix.IconArrange
 {
+    internal interface ILayoutRuntime
+    {
+        long ElapsedMilliseconds { get; }
+        void Delay(int milliseconds);
+        LayoutObservation Observe();
+        void SetSpacing(LayoutObservation expected, int x, int y);
+        LayoutObservation Write(LayoutObservation expected, IDictionary<string, NativePoint> positions);
+    }
+
     // 스트림화된 기존 아이콘은 줄 수가 늘 수 있으므로 지연이 길어져도 즉시 무질서하게 쓰지 않고 같은 격자 셀에서 조용함을 기다립니다.
     internal static class LayoutStability
     {

@@ -100,7 +100,8 @@ namespace TorvaRix.IconArrange
                 pass(Store.Load(other).WaitSeconds==60&&other!=selected&&!Directory.Exists(other),"different installs remain independent and loading does not write");
                 // FileShare.None makes SaveLocal fail with IOException while the file is held
                 // open.
-                byte[] beforeFailure=File.ReadAllBytes(local);bool failed=false;using(var held=new FileStream(local,FileMode.Open,FileAccess.Read,FileShare.None)){try{Store.SaveLocal(selected,imported);}catch(IOException){failed=true;}}
+                // Linux ignores FileShare.None, so there a directory standing at the .bak name makes the replace fail instead.
+                byte[] beforeFailure=File.ReadAllBytes(local);bool failed=false;if(Environment.OSVersion.Platform==PlatformID.Unix)Directory.CreateDirectory(local+".bak");using(var held=new FileStream(local,FileMode.Open,FileAccess.Read,FileShare.None)){try{Store.SaveLocal(selected,imported);}catch(IOException){failed=true;}}
                 pass(failed&&File.ReadAllBytes(local).SequenceEqual(beforeFailure)&&!Directory.GetFiles(selected,"*.tmp.*").Any(),"write failure preserves original config with no fallback or temporary residue");
                 string allUsersExe=Path.Combine(root,"ETC","IconArrange");string managedAllUsers=Store.SelectDirectory(allUsersExe,null,false,false);
                 pass(!Store.IsStandalone(managedAllUsers)&&managedAllUsers==Path.Combine(root,"ETC","Settings","IconArrange")&&Store.LocalConfigPath(managedAllUsers).EndsWith("IconArrange.local.json"),"canonical no-argument startup retains AppData/shared contract");
