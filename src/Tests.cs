@@ -16,6 +16,7 @@ namespace TorvaRix.IconArrange
             passed.AddRange(ConfigCompatibilityTests.Run(root));
             ServerSaveTests.Run(root);passed.AddRange(File.ReadAllLines(Path.Combine(root,"editor-session-PASS.txt")));
             StandaloneTests.Run(root);passed.AddRange(File.ReadAllLines(Path.Combine(root,"standalone-PASS.txt")));
+            passed.AddRange(ServerLauncherTests.Run(root));
             foreach(var line in passed)Console.WriteLine(line);
             Console.WriteLine(passed.Count+" passed, 0 failed");
         }
