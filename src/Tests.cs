@@ -17,6 +17,10 @@ namespace TorvaRix.IconArrange
             ServerSaveTests.Run(root);passed.AddRange(File.ReadAllLines(Path.Combine(root,"editor-session-PASS.txt")));
             StandaloneTests.Run(root);passed.AddRange(File.ReadAllLines(Path.Combine(root,"standalone-PASS.txt")));
             passed.AddRange(ServerLauncherTests.Run(root));
+            passed.AddRange(InventoryTests.Run(root));
+            passed.AddRange(DesktopFilesTests.Run(root));
+            passed.AddRange(DesktopLayoutEngineTests.Run());
+            passed.AddRange(WorkLeaseTests.Run());
             foreach(var line in passed)Console.WriteLine(line);
             Console.WriteLine(passed.Count+" passed, 0 failed");
         }
