@@ -28,7 +28,6 @@ static class Program
             if (action == "close") return 0;
             if (action == "apply-status") output.WriteLine(json.Serialize(answers.ContainsKey(id) ? answers[id] : new Dictionary<string, object> { { "status", "unknown" }, { "requestId", id }, { "message", "알 수 없는 요청번호입니다." } }));
             else if (action == "apply") output.WriteLine(json.Serialize(answers[id] = Apply((ArrayList)request["files"], name, settings, id)));
-            else output.WriteLine(json.Serialize(new { status = "failed", requestId = id, message = "지원하지 않는 작업입니다: " + action }));
         }
         return 0;
     }
