@@ -32,13 +32,13 @@ namespace TorvaRix.IconArrange
                 .Concat(new[]{"로그",Path.Combine(AppDomain.CurrentDomain.BaseDirectory,"IconArrange.log")}).ToArray();
             var pathPage=new TabPage("경로"){AutoScroll=true};pathPage.Controls.Add(SettingsUi.Paths(paths));tabs.TabPages.Add(pathPage);
             var bottom=new FlowLayoutPanel{Dock=DockStyle.Bottom,Height=48,FlowDirection=FlowDirection.RightToLeft,Padding=new Padding(8,4,8,4),BackColor=Color.White};
-            var close=SettingsUi.Action("닫기",Close);CancelButton=close;bottom.Controls.Add(close);bottom.Controls.Add(SettingsUi.Action("저장",Guard(delegate{Save();status.Text="저장했습니다: "+Store.SourcePath(directory);}),true));
+            var close=SettingsUi.Action("닫기",Close);CancelButton=close;bottom.Controls.Add(close);bottom.Controls.Add(SettingsUi.Action("저장",Guard(delegate{Save();status.Text="저장했습니다: "+(Store.IsStandalone(directory)?Store.LocalConfigPath(directory):Store.ConfigPath(directory));}),true));
             if(ServerSettings.Available(directory))
             {
                 server=new ServerSettings();Button query=null;
                 Action<ServerSettings.SaveReply> show=delegate(ServerSettings.SaveReply reply){query.Enabled=server.PendingRequestId!=null;
                     status.Text=reply.Status+" · "+reply.Message+" · "+(ServerSettings.ConfirmsDraft(reply,sent,Store.Bytes(draft))?"화면의 설정이 서버에 저장되었습니다.":"화면의 설정이 서버에 저장되었는지 확인되지 않았습니다.")+Environment.NewLine+reply.Details;};
-                bottom.Controls.Add(SettingsUi.Action("서버 저장",async delegate{try{var files=ServerSettings.Draft(draft,directory);sent=Store.Bytes(draft);status.Text="서버에 저장하는 중입니다...";show(await server.SaveAsync(directory,files));}catch(Exception error){status.Text="서버 저장 오류: "+error.Message;}}));
+                bottom.Controls.Add(SettingsUi.Action("서버 저장",async delegate{try{var files=ServerSettings.Draft(draft,directory);var bytes=Store.Bytes(draft);status.Text="서버에 저장하는 중입니다...";var reply=await server.SaveAsync(directory,files);sent=bytes;show(reply);}catch(Exception error){status.Text="서버 저장 오류: "+error.Message;}}));
                 query=SettingsUi.Action("결과 조회",async delegate{try{show(await server.QueryAsync(directory));}catch(Exception error){status.Text="결과 조회 오류: "+error.Message;}});query.Enabled=false;bottom.Controls.Add(query);
                 FormClosed+=delegate{server.Dispose();};
             }
