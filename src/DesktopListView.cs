@@ -35,7 +35,7 @@ internal static class DesktopListView {
   [DllImport("user32.dll")] private static extern IntPtr GetWindowDpiAwarenessContext(IntPtr h);
   [DllImport("user32.dll")] private static extern int GetAwarenessFromDpiAwarenessContext(IntPtr context);
   [DllImport("user32.dll")] private static extern uint GetDpiForWindow(IntPtr h);
-  [DllImport("user32.dll")] private static extern bool GetClientRect(IntPtr h, out EnvRect rect);
+  [DllImport("user32.dll")] private static extern bool GetClientRect(IntPtr h, out NativeRect rect);
   [DllImport("user32.dll")] private static extern bool ScreenToClient(IntPtr h, ref NativePoint point);
   [DllImport("user32.dll")] private static extern bool EnumDisplayMonitors(IntPtr dc, IntPtr clip, MonitorCallback callback, IntPtr data);
   [DllImport("user32.dll", CharSet=CharSet.Unicode)]
@@ -136,7 +136,7 @@ internal static class DesktopListView {
     // unreliable to compare.
     if (GetAwarenessFromDpiAwarenessContext(GetWindowDpiAwarenessContext(h)) != 2)
       throw new InvalidOperationException("Explorer의 모니터 DPI 인식 상태를 확인하지 못했습니다. 간격을 임의 보정하지 않습니다.");
-    uint dpi = GetDpiForWindow(h); EnvRect client;
+    uint dpi = GetDpiForWindow(h); NativeRect client;
     if (dpi == 0 || !GetClientRect(h, out client)) throw new Win32Exception("Explorer DPI/화면 크기를 읽지 못했습니다.");
     // Large-icon spacing comes back as width in the low word and height in the high word. For
     // example, 0x004B0050 means 80 by 75.
@@ -153,7 +153,7 @@ internal static class DesktopListView {
         throw new InvalidDataException("Windows 저장 아이콘 간격을 읽지 못했습니다.");
     }
     Exception failure = null;
-    MonitorCallback callback = delegate(IntPtr monitor, IntPtr dc, ref EnvRect rect, IntPtr data) {
+    MonitorCallback callback = delegate(IntPtr monitor, IntPtr dc, ref NativeRect rect, IntPtr data) {
       try {
         MonitorInfo info = new MonitorInfo { Size = Marshal.SizeOf(typeof(MonitorInfo)) };
         if (!GetMonitorInfo(monitor, ref info)) throw new Win32Exception(Marshal.GetLastWin32Error());
@@ -283,7 +283,6 @@ internal static class DesktopListView {
     uint owner; GetWindowThreadProcessId(window, out owner);
     IntPtr process = OpenProcess(PROCESS_VM_OPERATION | PROCESS_VM_READ | PROCESS_VM_WRITE | PROCESS_QUERY_INFORMATION, false, owner);
     if (process == IntPtr.Zero) throw new Win32Exception(Marshal.GetLastWin32Error(), "Explorer 아이콘 정보에 접근하지 못했습니다.");
-    const uint RELEASE = 0x8000;
     // 0x2000 is MEM_RESERVE. The process handle is closed if allocation fails.
     IntPtr block = VirtualAllocEx(process, IntPtr.Zero, new UIntPtr(4096), MEM_COMMIT | 0x2000, PAGE_READWRITE);
     if (block == IntPtr.Zero) { CloseHandle(process); throw new Win32Exception(Marshal.GetLastWin32Error()); }
@@ -294,7 +293,7 @@ internal static class DesktopListView {
       remoteLease = outer;
       // MEM_RELEASE requires a size of zero. The block is deliberately kept allocated when a read
       // timed out, because Explorer may still write into it.
-      if (!lease.Uncertain) VirtualFreeEx(process, block, UIntPtr.Zero, RELEASE);
+      if (!lease.Uncertain) VirtualFreeEx(process, block, UIntPtr.Zero, MEM_RELEASE);
       CloseHandle(process);
     }
   }
@@ -337,11 +336,11 @@ internal static class DesktopListView {
     public int cchTextMax, iImage; public IntPtr lParam; public int iIndent, iGroupId;
     public uint cColumns; public IntPtr puColumns, piColFmt; public int iGroup;
   }
-  [StructLayout(LayoutKind.Sequential)] private struct EnvRect { internal int Left, Top, Right, Bottom;
+  [StructLayout(LayoutKind.Sequential)] private struct NativeRect { internal int Left, Top, Right, Bottom;
     internal Rectangle Rectangle { get { return Rectangle.FromLTRB(Left, Top, Right, Bottom); } } }
   [StructLayout(LayoutKind.Sequential, CharSet=CharSet.Unicode)]
-  private struct MonitorInfo { internal int Size; internal EnvRect Monitor, Work; internal uint Flags;
+  private struct MonitorInfo { internal int Size; internal NativeRect Monitor, Work; internal uint Flags;
     [MarshalAs(UnmanagedType.ByValTStr, SizeConst=32)] internal string Device; }
-  private delegate bool MonitorCallback(IntPtr monitor, IntPtr dc, ref EnvRect rect, IntPtr data);
+  private delegate bool MonitorCallback(IntPtr monitor, IntPtr dc, ref NativeRect rect, IntPtr data);
 }
 }
