@@ -246,8 +246,8 @@ namespace TorvaRix.IconArrange
                     || id == "builtin:recycle-bin";
                 string windows = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
                 string target = shell32Target
-                    ? System.IO.Path.Combine(windows, "explorer.exe")
-                    : System.IO.Path.Combine(system, "control.exe");
+                    ? Path.Combine(windows, "explorer.exe")
+                    : Path.Combine(system, "control.exe");
                 type.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, shortcut,
                     new object[] { target });
                 string arguments = targetFolder != null ? "\"" + targetFolder + "\""
@@ -303,8 +303,8 @@ namespace TorvaRix.IconArrange
             string file = id == "builtin:ssd-games" ? "ssd-games.ico"
                 : id == "builtin:server-games" ? "server-games.ico" : null;
             if (file == null) throw new ArgumentException("게임 폴더 아이콘 종류를 확인하세요.", "id");
-            string folder = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BuiltinIcons");
-            string target = System.IO.Path.Combine(folder, file);
+            string folder = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "BuiltinIcons");
+            string target = Path.Combine(folder, file);
             string resource = "TorvaRix.IconArrange.Assets." + file;
             using (var stream = System.Reflection.Assembly.GetExecutingAssembly()
                 .GetManifestResourceStream(resource)

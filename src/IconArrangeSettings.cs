@@ -73,7 +73,7 @@ namespace TorvaRix.IconArrange
             try
             {
             ServerSettings.SaveReply noChange = await session.SaveAsync("unused", files);
-            Check(noChange.Status == "nochange" && noChange.Saved && session.PendingRequestId == null, "Launcher7 nochange without Servers is terminal without publish job");
+            Check(noChange.Status == "nochange" && noChange.Saved && session.PendingRequestId == null, "nochange without Servers is terminal without publish job");
             }
             finally { session.Dispose(); }
             // Each of these must leave the request pending: a foreign id, no requestId,
@@ -369,7 +369,7 @@ namespace TorvaRix.IconArrange
 
         private static string FormatDetails(Dictionary<string, object> answer)
         {
-            object value; System.Collections.IEnumerable servers; if (!answer.TryGetValue("servers", out value) || !((servers = value as System.Collections.IEnumerable) != null)) return "서버별 상세 응답 없음";
+            object value; System.Collections.IEnumerable servers; if (!answer.TryGetValue("servers", out value) || (servers = value as System.Collections.IEnumerable) == null) return "서버별 상세 응답 없음";
             var lines = new List<string>(); foreach (object entry in servers) { var item = entry as Dictionary<string, object>; if (item != null) lines.Add(Value(item, "server") + " · Success=" + Value(item, "success") + " · " + Value(item, "message") + " · 연결 주소=" + Value(item, "connectedAddress")); }
             return string.Join(Environment.NewLine, lines);
         }

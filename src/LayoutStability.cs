@@ -105,7 +105,7 @@ namespace TorvaRix.IconArrange
         {
             // C# % keeps the dividend's sign, so adding spacing brings the result into
             // 0..spacing-1. For example, -10 with 75 gives 65.
-            return (int)(((value % spacing) + spacing) % spacing);
+            return ((value % spacing) + spacing) % spacing;
         }
 
         internal static LayoutObservation WaitStable(ILayoutRuntime runtime, long deadline)

@@ -93,8 +93,7 @@ namespace TorvaRix.IconArrange {
       }
     }
     private static Dictionary<string, object> JsonObject(object value) {
-      Dictionary<string, object> values = value as Dictionary<string, object>;
-      if (!(value is Dictionary<string, object>)) throw new InvalidDataException("설정 객체 형식을 확인하세요. 원본은 변경하지 않습니다.");
+      if (!(value is Dictionary<string, object> values)) throw new InvalidDataException("설정 객체 형식을 확인하세요. 원본은 변경하지 않습니다.");
       return values;
     }
     private static void JsonFields(Dictionary<string, object> map, string strings, string numbers,
@@ -228,7 +227,7 @@ namespace TorvaRix.IconArrange {
         if (selfTestDir != null) { Tests.Run(selfTestDir); return 0; }
         dir = Store.SelectDirectory(AppDomain.CurrentDomain.BaseDirectory, dir, standalone, managed);
         if (guiSmokeDir != null) {
-          // --smoke는 관리 경로를 만지지 않도록 전용 standalone-style 임시 경로를 사용합니다.
+          // --gui-smoke는 관리 경로를 만지지 않도록 전용 standalone-style 임시 경로를 사용합니다.
           Directory.CreateDirectory(guiSmokeDir);
           // The smoke run registers guiSmokeDir\Product as a standalone root, so icons and
           // settings stay under guiSmokeDir.
